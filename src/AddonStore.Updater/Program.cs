@@ -121,6 +121,7 @@ namespace FenveDor.AddonStore.Updater
                 return;
             }
 
+            Directory.CreateDirectory(Path.GetDirectoryName(targetPath));
             File.Move(sourcePath, targetPath);
         }
     }

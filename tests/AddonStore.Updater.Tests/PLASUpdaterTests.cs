@@ -66,6 +66,7 @@ namespace FenveDor.AddonStore.Updater.Tests
                 Stage("#VCROOT#/My Commands/a.py.plas-update", "new a"),
                 Stage("#VCROOT#/b.txt.plas-update", "new b"),
                 Stage("#VCROOT#/Old/c.txt.plas-update", ""),
+                Stage("#VCROOT#/New/d.txt.plas-update", "new d"),
             };
 
             Run(ExitedPid());
@@ -73,6 +74,7 @@ namespace FenveDor.AddonStore.Updater.Tests
             Assert.Equal("new a", File.ReadAllText(command));
             Assert.Equal("new b", File.ReadAllText(text));
             Assert.False(File.Exists(old));
+            Assert.Equal("new d", File.ReadAllText(Path.Combine(VcRootPath, "New/d.txt")));
             Assert.All(staged, x => Assert.False(File.Exists(x)));
         }
 
