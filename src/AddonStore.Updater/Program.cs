@@ -27,7 +27,7 @@ namespace FenveDor.AddonStore.Updater
 
             WaitForVCExit(vcPid);
 
-            UpdateFiles(updateFiles, 10);
+            UpdateFiles(updateFiles);
 
             if (startVcAfterwards)
             {
