@@ -72,7 +72,7 @@ namespace FenveDor.AddonStore.Updater
                     vcProcess.WaitForExit(WAIT_FOR_VC_TIMEOUT);
                 }
             }
-            catch (ArgumentException) { // vc process does not exist anymore }
+            catch (ArgumentException) { // vc process does not exist anymore
             }
         }
 
